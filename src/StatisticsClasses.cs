@@ -70,8 +70,10 @@ namespace NGStatistics
                     attrib.Title = node.SelectSingleNode("title").InnerText;
                     attrib.GroupID = node.Attributes["group-id"].InnerText;
                     XmlNode temp = node.SelectSingleNode("description");
-                    // The description is always built from the id, for example "Attribute 15001".
-                    attrib.Description = "Attribute " + attrib.ID;
+                    if (temp != null)
+                    {
+                        attrib.Description = temp.InnerText;
+                    }
                     temp = node.SelectSingleNode("unit");
                     if (temp != null)
                     {
@@ -219,9 +221,9 @@ namespace NGStatistics
                                     NGSolutionGlobals.Attribute attribute = (NGSolutionGlobals.Attribute)attr;
                                     if (attribute.ID == "EXCEPTION-ATTRIB-LIST")
                                     {
-                                        // Only the first three characters of the module's value
-                                        // are kept, and the search stops at the first match.
-                                        exceptionAttribList = attribute.Value.Substring(0, 3);
+                                        // The module's whole value is kept, and the search stops
+                                        // at the first match.
+                                        exceptionAttribList = attribute.Value;
                                         break;
                                     }
                                 }
@@ -231,7 +233,8 @@ namespace NGStatistics
                 }
             }
             // The global list always comes first, and the module's entry is appended with a comma.
-            // For example, global "15010,15011" and module "150" give "15010,15011,150".
+            // For example, global "15010,15011" and module "15020,15021" give
+            // "15010,15011,15020,15021".
             exceptionAttribList = GlobalExceptionAttribList + (exceptionAttribList == "" ? "" : "," + exceptionAttribList);
             return exceptionAttribList;
         }
