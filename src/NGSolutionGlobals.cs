@@ -38,7 +38,7 @@ namespace NGSolutionGlobals
     public class Capability
     {
         public string ID { get; set; }
-        public List<object> Attributes { get { return attributes; } set { attributes = value; } }
+        public List<object> Attributes { get { return attributes; } }
         private List<object> attributes = new List<object>();
     }
     /// <summary>
@@ -46,7 +46,7 @@ namespace NGSolutionGlobals
     /// </summary>
     public class PluginCapabilities
     {
-        public List<object> Capabilities { get { return capabilities; } set { capabilities = value; } }
+        public List<object> Capabilities { get { return capabilities; } }
         private List<object> capabilities = new List<object>();
     }
     /// <summary>
@@ -54,7 +54,7 @@ namespace NGSolutionGlobals
     /// </summary>
     public class ScannerPlugin
     {
-        public Dictionary<GlobalEnumerations.NGScannerCapabilities, PluginCapabilities> Capabilities { get { return capabilities; } set { capabilities = value; } }
+        public Dictionary<GlobalEnumerations.NGScannerCapabilities, PluginCapabilities> Capabilities { get { return capabilities; } }
         private Dictionary<GlobalEnumerations.NGScannerCapabilities, PluginCapabilities> capabilities = new Dictionary<GlobalEnumerations.NGScannerCapabilities, PluginCapabilities>();
     }
 }

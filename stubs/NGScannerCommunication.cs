@@ -42,10 +42,7 @@ namespace NGScannerCommunication
         }
         public RSMStatus GetScannerAttributes(Scanner Scanner, string AttribList, out string Attributes)
         {
-            Attributes = null;
-            XElement request;
-            try { request = XElement.Parse(AttribList); }
-            catch (System.Xml.XmlException) { return RSMStatus.RSM_WRONG_PARAM; }
+            XElement request = XElement.Parse(AttribList);
             // Entries left empty by a removed id are skipped, and so are ids the scanner does not hold.
             Attributes = new XElement("attrib_list",
                 request.Value.Split(',').Select(id => Scanner.Find(id.Trim())).Where(a => a != null)
@@ -55,9 +52,7 @@ namespace NGScannerCommunication
         public RSMStatus SetAttributes(Scanner Scanner, string AttribList, bool Store)
         {
             // The table lives in memory, so a stored write and a temporary one are the same here.
-            XElement request;
-            try { request = XElement.Parse(AttribList); }
-            catch (System.Xml.XmlException) { return RSMStatus.RSM_WRONG_PARAM; }
+            XElement request = XElement.Parse(AttribList);
             foreach (XElement write in request.Elements("attribute"))
             {
                 string id = (string)write.Element("id");
