@@ -353,10 +353,10 @@ namespace NGStatistics
                 {
                     var timestamp = xml.SelectSingleNode("metadata/time-stamp").InnerText;
                     DateTime date = DateTime.Now;
-                    // If the text does not match "dd/MM/yyyy HH:mm:ss", TryParseExact sets date to
-                    // DateTime.MinValue, and that value is stored.
-                    DateTime.TryParseExact(timestamp, "dd/MM/yyyy HH:mm:ss",
-                        CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+                    // If the text does not match "dd/MM/yyyy HH:mm:ss", the time of opening is
+                    // stored instead.
+                    if (!DateTime.TryParseExact(timestamp, "dd/MM/yyyy HH:mm:ss",
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) date = DateTime.Now;
                     Scanner.TimeStamp = date;
                 }
                 foreach (XmlNode node in xml.SelectNodes(@"attrib_list/*"))
