@@ -159,22 +159,22 @@ namespace NGStatistics
                 doc.LoadXml(scannerAttributes);
                 foreach (XmlNode node in doc.SelectNodes(".//attribute"))
                 {
-                    string samid = node.InnerText.Trim();
+                    string samId = node.InnerText.Trim();
                     // Only ids that start with "15", plus the single id 25004, count as
                     // statistics.
-                    if (samid.StartsWith("15") || samid == "25004")
+                    if (samId.StartsWith("15") || samId == "25004")
                     {
                         // Only five-character ids are kept. The exception list is a plain
                         // comma-joined string, so this is a substring test, not a test against
                         // each entry.
-                        if (samid.Length == 5 && !exceptionAttribList.Contains(samid))
+                        if (samId.Length == 5 && !exceptionAttribList.Contains(samId))
                         {
                             // An attribute is requested when the scanner has a scale, when the id
                             // is missing from the dictionary, or when its group id is not a
                             // substring of "8 9". Without a scale, known attributes in groups 8
                             // and 9 are left out.
-                            if (Scanner.HasScale || !AttributeDataDictionary.ContainsKey(samid) || !"8 9".Contains(AttributeDataDictionary[samid].GroupID))
-                                attribs = attribs + samid + ",";
+                            if (Scanner.HasScale || !AttributeDataDictionary.ContainsKey(samId) || !"8 9".Contains(AttributeDataDictionary[samId].GroupID))
+                                attribs = attribs + samId + ",";
                         }
 
                     }
