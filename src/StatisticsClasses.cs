@@ -344,14 +344,14 @@ namespace NGStatistics
                 XmlDocument doc = new XmlDocument();
                 string exceptionAttribList = GetExceptionAttribList(Scanner);
                 doc.Load(Scanner.Filename);
-                XmlElement xml = doc.DocumentElement;
-                if (xml.SelectSingleNode("metadata/notes") != null)
+                XmlElement root = doc.DocumentElement;
+                if (root.SelectSingleNode("metadata/notes") != null)
                 {
-                    Scanner.Notes = xml.SelectSingleNode("metadata/notes").InnerText;
+                    Scanner.Notes = root.SelectSingleNode("metadata/notes").InnerText;
                 }
-                if (xml.SelectSingleNode("metadata/time-stamp") != null)
+                if (root.SelectSingleNode("metadata/time-stamp") != null)
                 {
-                    var timestamp = xml.SelectSingleNode("metadata/time-stamp").InnerText;
+                    var timestamp = root.SelectSingleNode("metadata/time-stamp").InnerText;
                     DateTime date = DateTime.Now;
                     // If the text does not match "dd/MM/yyyy HH:mm:ss", the time of opening is
                     // stored instead.
@@ -359,7 +359,7 @@ namespace NGStatistics
                         CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) date = DateTime.Now;
                     Scanner.TimeStamp = date;
                 }
-                foreach (XmlNode node in xml.SelectNodes(@"attrib_list/*"))
+                foreach (XmlNode node in root.SelectNodes(@"attrib_list/*"))
                 {
                     string samId = node["id"].InnerText;
                     // This uses the same substring test as for a live scanner, so an id that
