@@ -352,7 +352,7 @@ namespace NGStatistics
                 if (root.SelectSingleNode("metadata/time-stamp") != null)
                 {
                     var timestamp = root.SelectSingleNode("metadata/time-stamp").InnerText;
-                    DateTime date = DateTime.Now;
+                    DateTime date;
                     // If the text does not match "dd/MM/yyyy HH:mm:ss", the time of opening is
                     // stored instead.
                     if (!DateTime.TryParseExact(timestamp, "dd/MM/yyyy HH:mm:ss",
