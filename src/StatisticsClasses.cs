@@ -438,7 +438,7 @@ namespace NGStatistics
             try
             {
                 // Any exception from the controller is reported as a failed reset.
-                return (rsmControl.SetAttributes(Scanner.Scanner, xml, false)) == RSMStatus.RSM_SUCCESS;
+                return rsmControl.SetAttributes(Scanner.Scanner, xml, false) == RSMStatus.RSM_SUCCESS;
             }
             catch (Exception) { return false; }
         }
@@ -446,8 +446,8 @@ namespace NGStatistics
         {
             if (!Scanner.IsConnectedScanner) return true;
             // This is a single write of attribute 6013, with no per-group list.
-            return (rsmControl.SetAttributes(Scanner.Scanner,
-                "<attrib_list><attribute><id>6013</id><datatype>X</datatype><value>0</value></attribute></attrib_list>", false)) == RSMStatus.RSM_SUCCESS;
+            return rsmControl.SetAttributes(Scanner.Scanner,
+                "<attrib_list><attribute><id>6013</id><datatype>X</datatype><value>0</value></attribute></attrib_list>", false) == RSMStatus.RSM_SUCCESS;
         }
     }
 }
