@@ -147,13 +147,13 @@ namespace NGStatistics
             string scannerAttributes;
             if (rsmControl.GetAllScannerAttributes(Scanner.Scanner, out scannerAttributes) == RSMStatus.RSM_SUCCESS)
             {
-                string temp;
+                string scaleAttribute;
                 // HasScale must be set before the loop below, because the filter reads it for
                 // every attribute.
                 if (scannerAttributes.Contains(">965<"))
                 {
-                    rsmControl.GetScannerAttributes(Scanner.Scanner, "<attrib_list>965</attrib_list>", out temp);
-                    if (temp.Contains(">1<")) Scanner.HasScale = true;
+                    rsmControl.GetScannerAttributes(Scanner.Scanner, "<attrib_list>965</attrib_list>", out scaleAttribute);
+                    if (scaleAttribute.Contains(">1<")) Scanner.HasScale = true;
                 }
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(scannerAttributes);
